@@ -399,7 +399,7 @@ public sealed class OllamaReasoningModel : IReasoningModel, IDisposable
                     // tools.
                     arguments[property.Name] = property.Value.ValueKind == JsonValueKind.String
                         ? property.Value.GetString() ?? string.Empty
-                        : property.Value.ToString();
+                        : property.Value.GetRawText();
                 }
             }
             else if (raw.ValueKind == JsonValueKind.String && raw.GetString() is { Length: > 0 } packed)
@@ -412,7 +412,7 @@ public sealed class OllamaReasoningModel : IReasoningModel, IDisposable
                 {
                     arguments[property.Name] = property.Value.ValueKind == JsonValueKind.String
                         ? property.Value.GetString() ?? string.Empty
-                        : property.Value.ToString();
+                        : property.Value.GetRawText();
                 }
             }
         }
