@@ -54,10 +54,11 @@ internal sealed class RealCanvas : ICanvasHost
             shown.PostJson(JsonSerializer.Serialize(new { cmd = "canvas", figure = sketch.Figure, caption = sketch.Caption, play = playMark, reduce = immediate }));
             await drawn.Task.WaitAsync(Patience);
         }
-        catch (TimeoutException)
+        catch (Exception error)
         {
             Close(shown);
-            throw CanvasWait.Failure("the figure", "the page did not report drawing it in time.");
+            if (error is TimeoutException) throw CanvasWait.Failure("the figure", "the page did not report drawing it in time.");
+            throw;
         }
     }
 
