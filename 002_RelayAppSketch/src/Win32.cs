@@ -10,7 +10,7 @@ internal static class Win32
 {
     internal const int SW_HIDE = 0, SW_SHOWNOACTIVATE = 4, RGN_DIFF = 4, VK_ESCAPE = 0x1B;
     internal const uint WS_POPUP = 0x80000000, WS_EX_TOPMOST = 0x8, WS_EX_TRANSPARENT = 0x20, WS_EX_TOOLWINDOW = 0x80,
-        WS_EX_LAYERED = 0x80000, WS_EX_NOACTIVATE = 0x8000000, LWA_ALPHA = 0x2, SWP_NOACTIVATE = 0x10, MONITOR_DEFAULTTONEAREST = 2;
+        WS_EX_LAYERED = 0x80000, WS_EX_NOACTIVATE = 0x8000000, LWA_ALPHA = 0x2, DWM_BB_ENABLE = 0x1, DWM_BB_BLURREGION = 0x2, SWP_NOACTIVATE = 0x10, MONITOR_DEFAULTTONEAREST = 2;
     internal static readonly nint HWND_TOPMOST = -1;
 
     internal delegate nint WindowProcedure(nint window, uint message, nint wParam, nint lParam);
@@ -29,6 +29,15 @@ internal static class Win32
         public int Size;
         public RECT Monitor, Work;
         public uint Flags;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct DWM_BLURBEHIND
+    {
+        public uint Flags;
+        public bool Enable;
+        public nint BlurRegion;
+        public bool TransitionOnMaximized;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -63,6 +72,7 @@ internal static class Win32
     [DllImport("gdi32.dll")] internal static extern nint CreateRectRgn(int left, int top, int right, int bottom);
     [DllImport("gdi32.dll")] internal static extern int CombineRgn(nint destination, nint first, nint second, int mode);
     [DllImport("gdi32.dll")] internal static extern bool DeleteObject(nint region);
+    [DllImport("dwmapi.dll")] internal static extern int DwmEnableBlurBehindWindow(nint window, ref DWM_BLURBEHIND blurBehind);
     [DllImport("shcore.dll")] internal static extern int GetDpiForMonitor(nint monitor, int type, out uint dpiX, out uint dpiY);
     [DllImport("shell32.dll")] internal static extern int SHQueryUserNotificationState(out int state);
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] internal static extern nint GetModuleHandle(string name);

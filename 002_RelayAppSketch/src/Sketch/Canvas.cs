@@ -35,6 +35,9 @@ internal sealed class RealCanvas : ICanvasHost
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(8);
     private SketchPane pane;
 
+    /// <summary>Whether the Canvas pane is up.</summary>
+    internal bool IsShown => pane is not null;
+
     public async Task ShowAsync(SketchScene sketch, bool playMark, bool immediate)
     {
         pane?.Close();

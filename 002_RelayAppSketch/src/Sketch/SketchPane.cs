@@ -57,6 +57,12 @@ internal sealed class SketchPane
         Handle = CreateWindowEx(style, ClassName, "Relay sketch", WS_POPUP, rect.X, rect.Y, rect.Width, rect.Height, 0, 0, GetModuleHandle(null), 0);
         if (Handle == 0) throw new SketchDrawException("The sketch window could not be made (error " + Marshal.GetLastPInvokeError() + ").");
         if (role == Role.Ink) SetLayeredWindowAttributes(Handle, 0, 255, LWA_ALPHA);
+        // The window is never painted, so DWM is asked to compose its surface as transparent: only
+        // what the page draws shows.
+        var empty = CreateRectRgn(0, 0, -1, -1);
+        var blur = new DWM_BLURBEHIND { Flags = DWM_BB_ENABLE | DWM_BB_BLURREGION, Enable = true, BlurRegion = empty };
+        DwmEnableBlurBehindWindow(Handle, ref blur);
+        DeleteObject(empty);
         Rect = rect;
     }
 
