@@ -35,6 +35,31 @@ sealed class FixedWindow(params UiElementInfo[] elements) : IUiAutomationInspect
     public Task TypeAsync(WindowId window, UiElementInfo element, string text, CancellationToken cancellationToken) => Task.CompletedTask;
 }
 
+/// <summary>The stand-in's home screen with an Open folder button that stays up; the picker opens
+/// on the fifth inspection after a click.</summary>
+sealed class SlowPicker(StandInDesktop desktop) : IUiAutomationInspector, IDesktopInput
+{
+    int opening;
+    public int OpenClicks { get; private set; }
+
+    public async Task<IReadOnlyList<UiElementInfo>> InspectAsync(WindowId window, CancellationToken cancellationToken = default)
+    {
+        if (opening > 0 && --opening == 0) await desktop.ClickAsync(window, new("Select folder", "MenuItem", null, true, ""), cancellationToken);
+        var elements = await desktop.InspectAsync(window, cancellationToken);
+        return elements.Any(element => element.Name == "Select folder") ? [.. elements, new("Open folder", "Button", null, true, "")] : elements;
+    }
+
+    public Task ClickAsync(WindowId window, UiElementInfo element, CancellationToken cancellationToken)
+    {
+        if (element.Name != "Open folder") return desktop.ClickAsync(window, element, cancellationToken);
+        (OpenClicks, opening) = (OpenClicks + 1, 5);
+        return Task.CompletedTask;
+    }
+
+    public Task TypeAsync(WindowId window, UiElementInfo element, string text, CancellationToken cancellationToken) =>
+        desktop.TypeAsync(window, element, text, cancellationToken);
+}
+
 public class CollaborationTests
 {
     static UiElementInfo Control(string type, string name, string? value = null, bool enabled = true) => new(name, type, value, enabled, "");
@@ -63,6 +88,19 @@ public class CollaborationTests
         Assert.Equal(identity, await worker.PrepareAsync(folder, default));
         Assert.Equal(actions, input.Actions);
         Assert.Null(await worker.PrepareAsync(Path.Combine(folder, "missing"), default));
+
+        // A window on a subfolder is not the folder itself: the folder is opened anew.
+        await worker.PrepareAsync(Directory.CreateDirectory(Path.Combine(folder, "sub")).FullName, default);
+        actions = input.Actions;
+        Assert.Equal(folder, (await worker.PrepareAsync(folder, default))!.Workspace);
+        Assert.Equal(actions + 3, input.Actions);
+
+        // An Open folder button that stays up is clicked once, and the picker waited for.
+        var desktop = new StandInDesktop();
+        var picker = new SlowPicker(desktop);
+        var slow = new ClaudeCodeDesktopWorker(desktop, picker, new GroundedInteraction(picker, picker), NullLogger<ClaudeCodeDesktopWorker>.Instance);
+        Assert.Equal(folder, (await slow.PrepareAsync(folder, default))!.Workspace);
+        Assert.Equal(1, picker.OpenClicks);
     }
 
     [Fact]
