@@ -91,6 +91,9 @@ internal sealed class SketchOverlay : ISketchSurface
     {
         try { return await ShowOnThreadAsync(sketch, mine, cancellationToken); }
         catch (SketchDrawException error) { CloseAll(); return new SketchShown(false, error.Message); }
+        // A cancel while waiting for its turn stopped this show, which has nothing up: another
+        // show's drawing stays.
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { return Stopped(); }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
             CloseAll();
@@ -121,6 +124,8 @@ internal sealed class SketchOverlay : ISketchSurface
         // up before it starts.
         await showing.WaitAsync(cancellationToken);
         try { return await DrawAsync(sketch, mine, cancellationToken); }
+        // A cancel while its own drawing waits on the page takes that drawing down.
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { CloseAll(); return Stopped(); }
         finally { showing.Release(); }
     }
 

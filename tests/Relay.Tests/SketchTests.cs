@@ -134,6 +134,29 @@ public class SketchTests
     }
 
     [Fact]
+    public async Task ACancelStopsOnlyItsOwnShow()
+    {
+        var silent = new FakePanes(saysDrawn: false);
+        var overlay = Overlay(silent);
+        var first = overlay.ShowAsync(Circled, default);
+        using var cancel = new CancellationTokenSource();
+        var queued = overlay.ShowAsync(Circled, cancel.Token);
+
+        cancel.Cancel();
+
+        Assert.Equal(SketchOverlay.Stopped(), await queued);
+        Assert.False(silent.Opened[0].Pane.Closed);
+        silent.Opened[0].Pane.Say("drawn");
+        Assert.True((await first).Shown);
+
+        using var own = new CancellationTokenSource();
+        var waiting = overlay.ShowAsync(Circled, own.Token);
+        own.Cancel();
+        Assert.Equal(SketchOverlay.Stopped(), await waiting);
+        Assert.True(silent.Opened[1].Pane.Closed);
+    }
+
+    [Fact]
     public async Task EscapeClosesOnlyWhenNewlyPressed()
     {
         escape = true;
