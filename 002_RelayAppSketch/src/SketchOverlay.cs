@@ -1,18 +1,14 @@
-using global::System;
-using global::System.Collections.Generic;
-using global::System.Linq;
-using global::System.Text.Json;
-using global::System.Threading;
-using global::System.Threading.Tasks;
-using global::Microsoft.UI.Dispatching;
-using global::Microsoft.Web.WebView2.Core;
-using global::Relay.App.Surface.Lists;
-using global::Relay.App.Notch;
-using global::Relay.Core.Contracts;
-using global::Relay.Core.Models;
-using global::Relay.Core.Results;
-using global::Relay.Core.Sketch;
-using global::Windows.Graphics;
+using System.Text.Json;
+using Microsoft.UI.Dispatching;
+using Microsoft.Web.WebView2.Core;
+using Relay.App.Surface.Lists;
+using Relay.App.Notch;
+using Relay.Core.Contracts;
+using Relay.Core.Models;
+using Relay.Core.Results;
+using Relay.Core.Sketch;
+using Windows.Graphics;
+
 namespace Relay.App.Sketch;
 
 /// <summary>
