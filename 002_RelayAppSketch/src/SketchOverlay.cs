@@ -131,9 +131,8 @@ internal sealed class SketchOverlay : ISketchSurface
         if (Volatile.Read(ref epoch) != mine) return Stopped();
         var seen = look();
         if (!seen.MayShow)
-            // clear-check: this one refuses the previous drawing too, and that is
-            // the point of it
-            {
+        {
+            // This refuses the previous drawing too, and that is the point of it.
             CloseAll();
             return new SketchShown(false, "The person is in a full-screen app, has quiet time on, or has a private or password-manager window in front, so nothing was shown.");
         }
@@ -206,7 +205,7 @@ internal sealed class SketchOverlay : ISketchSurface
         // The set always holds 0 and the ignored handle, so neither a missing pane nor the pane
         // itself is punched out.
         var wanted = new HashSet<nint> { ink?.Handle ?? 0, ignore };
-        var holes = SketchChrome.SolenWindows(wanted).Select(window => window.Item2).ToList();
+        var holes = SketchChrome.SolenWindows(wanted).Select(window => window.Rect).ToList();
         // The notch is always a hole, whether or not a Solen window covers it.
         holes.Add(SketchRules.NotchRect(seen.Bounds, seen.Work, seen.Dpi, 0));
         return holes;

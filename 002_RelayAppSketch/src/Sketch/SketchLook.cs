@@ -49,9 +49,9 @@ internal static class SketchChrome
 
     /// <summary>The program's own visible top-level windows, less those in except; none where there
     /// are no Win32 windows.</summary>
-    internal static IReadOnlyList<(nint, RectInt32)> SolenWindows(ISet<nint> except)
+    internal static IReadOnlyList<(nint Handle, RectInt32 Rect)> SolenWindows(ISet<nint> except)
     {
-        var found = new List<(nint, RectInt32)>();
+        var found = new List<(nint Handle, RectInt32 Rect)>();
         if (!OperatingSystem.IsWindows()) return found;
         EnumWindows((window, _) =>
         {
