@@ -271,16 +271,16 @@ public sealed class EscalatingReasoningModel : IReasoningModel
             await ollama.ReleaseAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        var suited = Unsuited(history);
+        var unsuited = Unsuited(history);
 
-        if (suited is not null)
+        if (unsuited is not null)
         {
-            Tally.Sent(suited);
+            Tally.Sent(unsuited);
             // A step sent on before asking still counts as escalated in the month's ledger, with
             // no tokens or time spent.
             ledger?.Record(keptLocal: false, 0, 0, 0);
             logger.LogInformation(
-                "Not worth asking the local model: {Why}.", suited);
+                "Not worth asking the local model: {Why}.", unsuited);
 
             return await cloud.NextStepAsync(request, capabilities, history, cancellationToken).ConfigureAwait(false);
         }
@@ -289,7 +289,7 @@ public sealed class EscalatingReasoningModel : IReasoningModel
         string? why = null;
 
         // Timed for what actually cost something: the reply.
-        var stopwatch = TimeProvider.System.GetTimestamp();
+        var started = TimeProvider.System.GetTimestamp();
 
         try
         {
@@ -303,7 +303,7 @@ public sealed class EscalatingReasoningModel : IReasoningModel
             why = "local unavailable";
         }
 
-        var seconds = TimeProvider.System.GetElapsedTime(stopwatch).TotalSeconds;
+        var seconds = TimeProvider.System.GetElapsedTime(started).TotalSeconds;
 
         // A thrown call has already set the reason, and ??= keeps it. A null reply is treated the
         // same way as a thrown call. Otherwise the proposal is screened, and null means it stands.
