@@ -193,7 +193,7 @@ public sealed class OllamaReasoningModel : IReasoningModel, IDisposable
     }
 
     /// <summary>How many already-visible steps to repeat; see <see cref="ReasoningPrompt.BuildInput"/> for why four.</summary>
-    const int HistoryWindow = 4;
+    const int HistoryWindow = RelayCommandSegment.MaximumCount;
 
     /// <summary>
     /// Every capability parameter is declared as a string and as required. Arguments therefore come
